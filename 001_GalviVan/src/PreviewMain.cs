@@ -77,7 +77,7 @@ namespace GalviVan {
                 foreach (Glyph g in job.Glyphs)
                     log.AppendLine("  glyph[" + g.Index + "] ch=" + g.Char + " font=" + g.UsedFontName + " score=" + Math.Round((double)(g.Score * 100)) + "%");
 
-                string msg = ""; int rb = job.Rebuild(job.Text, false, ref msg);
+                string msg = ""; int rb = job.Rebuild(job.Text, false, out msg);
                 log.AppendLine("rebuild=" + rb + " msg=" + msg);
                 int after = (int)doc.SelectionRange.Count;
                 log.AppendLine("after rebuild selection=" + after);
