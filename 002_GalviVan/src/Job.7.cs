@@ -28,8 +28,10 @@ namespace GalviVan
                 try { f = new Font(family, size, style, GraphicsUnit.Point); }
                 catch { f = new Font("微软雅黑", size, style, GraphicsUnit.Point); }
                 // The typographic format leaves out the extra padding GDI+ adds to default
-                // measurements.
-                StringFormat sf = StringFormat.GenericTypographic;
+                // measurements; trailing spaces are measured, so a prefix ending in a space keeps
+                // its width.
+                StringFormat sf = (StringFormat)StringFormat.GenericTypographic.Clone();
+                sf.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces;
                 float full = g.MeasureString(txt, f, 10000, sf).Width;
                 // Measured widths are stretched to the target span: span 100 against a measured 50
                 // gives scale 2.

@@ -54,8 +54,8 @@ namespace GalviVan.Tests
         {
             Exception ex = Record.Exception(() => job.Recognize());
             if (ex == null) return;
-            var fnf = Assert.IsType<FileNotFoundException>(Assert.IsType<AggregateException>(ex).GetBaseException());
-            Assert.Contains("PresentationCore", fnf.Message + fnf.FileName);
+            Assert.All(Assert.IsType<AggregateException>(ex).Flatten().InnerExceptions,
+                e => Assert.Contains("PresentationCore", Assert.IsType<FileNotFoundException>(e).FileName));
         }
 
         // Serves each request from handler on 127.0.0.1 until disposed.
