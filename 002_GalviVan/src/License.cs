@@ -577,8 +577,8 @@ namespace GalviVan
             {
                 byte[] b = File.ReadAllBytes(path);
                 // Strict UTF-8 throws on invalid bytes, so a GBK-encoded file falls through to
-                // code page 936.
-                try { return new UTF8Encoding(false, true).GetString(b); } catch { }
+                // code page 936. A BOM (as Notepad writes) is dropped so the first key still matches.
+                try { return new UTF8Encoding(false, true).GetString(b).TrimStart('\uFEFF'); } catch { }
                 try { return Encoding.GetEncoding(936).GetString(b); } catch { }
             }
             catch { }
