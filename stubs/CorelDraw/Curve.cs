@@ -29,34 +29,18 @@ namespace CorelDraw
                     last = start;
                 }
             }
-            SubPaths = new SubPaths(list);
+            SubPaths = new Items<SubPath>(list);
         }
 
-        public SubPaths SubPaths { get; }
-    }
-
-    public class SubPaths
-    {
-        readonly List<SubPath> _list;
-        internal SubPaths(List<SubPath> list) { _list = list; }
-        public int Count { get { return _list.Count; } }
-        public SubPath Item(int index) { return _list[index - 1]; }
+        public Items<SubPath> SubPaths { get; }
     }
 
     public class SubPath
     {
         readonly List<Segment> _segs = new List<Segment>();
         public bool Closed { get; internal set; }
-        public Segments Segments { get { return new Segments(_segs); } }
+        public Items<Segment> Segments { get { return new Items<Segment>(_segs); } }
         internal void Add(Segment s) { _segs.Add(s); }
-    }
-
-    public class Segments
-    {
-        readonly List<Segment> _list;
-        internal Segments(List<Segment> list) { _list = list; }
-        public int Count { get { return _list.Count; } }
-        public Segment Item(int index) { return _list[index - 1]; }
     }
 
     // Type 1 is a Bézier curve, 0 a line.

@@ -8,7 +8,7 @@ namespace CorelDraw
     public class Application
     {
         public bool Visible { get; set; }
-        public Documents Documents { get; } = new Documents();
+        public Items<Document> Documents { get; } = new Items<Document>(new List<Document>());
         public Document ActiveDocument { get; internal set; }
 
         public Document CreateDocument()
@@ -20,10 +20,13 @@ namespace CorelDraw
         }
     }
 
-    public class Documents
+    // A 1-based collection, as CorelDRAW's are.
+    public class Items<T>
     {
-        internal readonly List<Document> List = new List<Document>();
+        internal readonly List<T> List;
+        internal Items(List<T> list) { List = list; }
         public int Count { get { return List.Count; } }
+        public T Item(int index) { return List[index - 1]; }
     }
 
     public class Document
@@ -36,7 +39,7 @@ namespace CorelDraw
 
         public Page ActivePage { get; internal set; }
         public Layer ActiveLayer { get { return ActivePage.Layer; } }
-        public Pages Pages { get { return new Pages(PageList); } }
+        public Items<Page> Pages { get { return new Items<Page>(PageList); } }
         // A copy, as CorelDRAW's SelectionRange is: deleting a shape doesn't shift the others.
         public ShapeRange SelectionRange { get { return new ShapeRange(this, new List<Shape>(Selection)); } }
 
@@ -61,14 +64,6 @@ namespace CorelDraw
             }
             return first;
         }
-    }
-
-    public class Pages
-    {
-        readonly List<Page> _list;
-        internal Pages(List<Page> list) { _list = list; }
-        public int Count { get { return _list.Count; } }
-        public Page Item(int index) { return _list[index - 1]; }
     }
 
     public class Page
@@ -99,29 +94,24 @@ namespace CorelDraw
         }
     }
 
-    public class Shapes
+    public class Shapes : Items<Shape>
     {
-        internal readonly List<Shape> List = new List<Shape>();
-        public int Count { get { return List.Count; } }
-        public Shape Item(int index) { return List[index - 1]; }
+        internal Shapes() : base(new List<Shape>()) { }
 
         internal Shape Add(Shape s) { List.Add(s); s.Parent = this; return s; }
     }
 
-    public class ShapeRange
+    public class ShapeRange : Items<Shape>
     {
         readonly Document _doc;
-        readonly List<Shape> _list;
-        internal ShapeRange(Document doc, List<Shape> list) { _doc = doc; _list = list; }
-        public int Count { get { return _list.Count; } }
-        public Shape Item(int index) { return _list[index - 1]; }
+        internal ShapeRange(Document doc, List<Shape> list) : base(list) { _doc = doc; }
 
         // The new group takes the grouped shapes' place on their layer and becomes the selection.
         public Shape Group()
         {
-            Shapes owner = _list[0].Parent;
+            Shapes owner = List[0].Parent;
             var g = new Shape(_doc, null, 0, 0);
-            foreach (Shape s in _list) { s.Parent.List.Remove(s); g.Shapes.Add(s); }
+            foreach (Shape s in List) { s.Parent.List.Remove(s); g.Shapes.Add(s); }
             owner.Add(g);
             _doc.Selection.Clear();
             _doc.Selection.Add(g);
