@@ -106,7 +106,7 @@ namespace CorelDraw
         readonly Document _doc;
         internal ShapeRange(Document doc, List<Shape> list) : base(list) { _doc = doc; }
 
-        // The new group takes the grouped shapes' place on their layer and becomes the selection.
+        // The grouped shapes leave their parents; the new group goes on the first one's layer and becomes the selection.
         public Shape Group()
         {
             Shapes owner = List[0].Parent;
