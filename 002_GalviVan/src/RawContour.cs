@@ -18,8 +18,8 @@ namespace GalviVan
 
         public void ComputeBounds()
         {
-            L = B = double.MaxValue; R = T = double.MinValue;
             if (Pts == null || Pts.Length == 0) { L = R = B = T = 0; return; }
+            L = B = double.MaxValue; R = T = double.MinValue;
             foreach (PointF p in Pts)
             {
                 if (p.X < L) L = p.X; if (p.X > R) R = p.X;
