@@ -37,6 +37,31 @@ namespace GalviVan
             get { return Path.GetDirectoryName(typeof(OcrClient).Assembly.Location); }
         }
 
+        const int Margin = 20;        // 四周留白（像素）
+        const float InkRows = 36f;    // 缩到最高一段墨迹行约 36 像素，Tesseract 才认得准
+
+        // 最高一段连续有墨迹（深色像素）的行数
+        static int TallestInkRun(Bitmap bmp)
+        {
+            var data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            try
+            {
+                var row = new int[bmp.Width];
+                int best = 0, run = 0;
+                for (int y = 0; y < bmp.Height; y++)
+                {
+                    System.Runtime.InteropServices.Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, bmp.Width);
+                    bool ink = false;
+                    foreach (int c in row)
+                        if ((((c >> 16) & 255) + ((c >> 8) & 255) + (c & 255)) < 384) { ink = true; break; }
+                    run = ink ? run + 1 : 0;
+                    best = Math.Max(best, run);
+                }
+                return best;
+            }
+            finally { bmp.UnlockBits(data); }
+        }
+
         public static OcrResult Recognize(Bitmap strip, string lang)
         {
             var res = new OcrResult { Engine = "Tesseract" };
@@ -45,9 +70,22 @@ namespace GalviVan
             string png = Path.Combine(Path.GetTempPath(), "galvivan-ocr-" + Guid.NewGuid().ToString("N") + ".png");
             try
             {
-                strip.Save(png, ImageFormat.Png);
-                // hOCR 带逐字框：每个字一个 OcrWord，Job 按字认领轮廓
-                var psi = new ProcessStartInfo("tesseract", "\"" + png + "\" stdout -l " + l + " -c hocr_char_boxes=1 hocr");
+                // 只缩不放，加白边；下面的字框再换回条带图的像素
+                int ink = TallestInkRun(strip);
+                float k = ink > InkRows ? InkRows / ink : 1f;
+                int w = Math.Max(1, (int)Math.Round(strip.Width * k)), h = Math.Max(1, (int)Math.Round(strip.Height * k));
+                using (var page = new Bitmap(w + 2 * Margin, h + 2 * Margin))
+                {
+                    using (Graphics g = Graphics.FromImage(page))
+                    {
+                        g.Clear(Color.White);
+                        g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                        g.DrawImage(strip, new Rectangle(Margin, Margin, w, h));
+                    }
+                    page.Save(png, ImageFormat.Png);
+                }
+                // hOCR 带逐字框：每个字一个 OcrWord，Job 按字认领轮廓；--psm 6：条带就是一整块文字
+                var psi = new ProcessStartInfo("tesseract", "\"" + png + "\" stdout -l " + l + " --psm 6 -c hocr_char_boxes=1 hocr");
                 psi.UseShellExecute = false; psi.CreateNoWindow = true;
                 psi.RedirectStandardOutput = true; psi.RedirectStandardError = true;
                 psi.StandardOutputEncoding = Encoding.UTF8;
@@ -68,8 +106,9 @@ namespace GalviVan
                     if (kind != "ocrx_cinfo") { if (text.Length > 0) sep = "\n"; continue; }
                     string ch = WebUtility.HtmlDecode(m.Groups[6].Value).Trim();
                     if (ch.Length == 0) continue;
-                    float x0 = float.Parse(m.Groups[2].Value), y0 = float.Parse(m.Groups[3].Value);
-                    res.Words.Add(new OcrWord { Text = ch, X = x0, Y = y0, W = float.Parse(m.Groups[4].Value) - x0, H = float.Parse(m.Groups[5].Value) - y0 });
+                    float x0 = (float.Parse(m.Groups[2].Value) - Margin) / k, y0 = (float.Parse(m.Groups[3].Value) - Margin) / k;
+                    float x1 = (float.Parse(m.Groups[4].Value) - Margin) / k, y1 = (float.Parse(m.Groups[5].Value) - Margin) / k;
+                    res.Words.Add(new OcrWord { Text = ch, X = x0, Y = y0, W = x1 - x0, H = y1 - y0 });
                     text.Append(sep).Append(ch);
                     sep = "";
                 }

@@ -33,9 +33,9 @@ namespace GalviVan.Tests
             Assert.Equal(0, job.Dir);
 
             doc = Support.NewDocument();
-            Support.Curves(doc, 100, 300, "秋季新品", Cjk);
+            Support.Curves(doc, 100, 300, "冬季促销", Cjk);
             job = Recognized(new Job());
-            Assert.Equal("秋季新品", job.Text);
+            Assert.Equal("冬季促销", job.Text);
             Assert.Equal(4, job.Glyphs.Count);
         }
 
