@@ -67,10 +67,10 @@ namespace GalviVan
                 return 0;
             }
 
-            double left = Lines[0].L;
-            double right = Lines[0].R;
-            double top = Lines[0].Top;
-            double bottom = Lines[0].Bottom;
+            double left = double.MaxValue;
+            double right = double.MinValue;
+            double top = double.MinValue;
+            double bottom = double.MaxValue;
             string text = "";
             int n = 0;
             for (int i = 0; i < Lines.Count; i++)
@@ -111,6 +111,11 @@ namespace GalviVan
             List<double> ratios = new List<double>();
             foreach (Glyph g in Glyphs)
             {
+                if (Skip(g))
+                {
+                    continue;
+                }
+
                 // A glyph with no character is measured with a fixed CJK character instead.
                 Ink ink = InkMetrics(layer, string.IsNullOrEmpty(g.Char) ? "国" : g.Char, font, bold, italic);
                 // Ink heights of 0.1 or less are skipped so they can't blow up the ratio, and

@@ -42,6 +42,7 @@ namespace GalviVan
             Glyphs = new List<Glyph>();
             _raw = new List<RawContour>();
             Roots = new List<object>();
+            _rootRaw = new List<List<RawContour>>();
 
             if (!Cdr.Connect()) { Message = "没有检测到 CorelDRAW"; return false; }
             dynamic doc = Cdr.Doc;

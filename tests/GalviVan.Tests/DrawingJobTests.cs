@@ -72,8 +72,11 @@ namespace GalviVan.Tests
             Assert.Equal("请在画布上选中转曲的文字", job.Message);
 
             job = new Job { Scope = 1 };
-            Assert.True(job.RefreshSelection(), job.Message);
-            Assert.Equal("当前页面 · 2 个对象 / " + contours + " 条轮廓", job.Message);
+            for (int refresh = 0; refresh < 2; refresh++)   // a refresh takes the page afresh
+            {
+                Assert.True(job.RefreshSelection(), job.Message);
+                Assert.Equal("当前页面 · 2 个对象 / " + contours + " 条轮廓", job.Message);
+            }
 
             job = new Job { Scope = 2 };
             Assert.True(job.RefreshSelection(), job.Message);
@@ -147,6 +150,26 @@ namespace GalviVan.Tests
             Shape para = doc.SelectionRange.Item(1);
             Assert.Equal("OCR\r2026", para.Text.Story.Text);
             Assert.Equal(Serif, para.Text.Story.Font);
+
+            // An unchecked line takes no part in the frame or the size: 2026 at 30 pt over OCR at 60 pt.
+            doc = Support.NewDocument();
+            Support.Curves(doc, 100, 400, "2026", Serif, 30);
+            Support.Curves(doc, 100, 300, "OCR", Serif);
+            doc.SelectionRange.Group();
+            job = Recognized(new Job { ParagraphMode = true });
+            job.BuildLines();
+            job.ApplyAllFont(Serif, false, false);
+            Assert.Equal(new[] { "2026", "OCR" }, job.Lines.Select(l => l.Text));
+            job.Lines[0].Enabled = false;
+            Assert.Equal(1, job.Rebuild(job.Text, true, out msg));
+            para = doc.SelectionRange.Item(1);
+            Assert.Equal("OCR", para.Text.Story.Text);
+            Assert.InRange(para.Text.Story.Size, 55, 65);
+            TextLine ocr = job.Lines[1];
+            Assert.Equal(ocr.L, para.LeftX, 0.5);
+            Assert.Equal(ocr.R, para.RightX, 0.5);
+            Assert.Equal(ocr.Bottom, para.BottomY, 0.5);
+            Assert.Equal(ocr.Top, para.TopY, 0.5);
         }
 
         [Fact]
