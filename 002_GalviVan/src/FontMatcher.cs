@@ -23,6 +23,8 @@ namespace GalviVan {
         private static List<FontCandidate> _cands;
         private static Dictionary<string, FontFamily> _families;
         private static List<PrivateFontCollection> _private = new List<PrivateFontCollection>();
+        // Font files of the private families: WPF finds those only in their own folder.
+        private static ConcurrentDictionary<string, string> _fontFiles = new ConcurrentDictionary<string, string>();
         private static ConcurrentDictionary<string, GraphicsPath> _pathCache = new ConcurrentDictionary<string, GraphicsPath>();
         private static readonly object _lock = new object();
         // 每字体的字符覆盖度（cmap）：
@@ -40,7 +42,10 @@ namespace GalviVan {
             if (_cmapCache.TryGetValue(family, out m)) return m;
             if (_cmapDone.ContainsKey(family)) return null;
             try {
-                var ff = new System.Windows.Media.FontFamily(family);
+                string file;
+                var ff = _fontFiles.TryGetValue(family, out file)
+                    ? new System.Windows.Media.FontFamily(new Uri(file), "./#" + family)
+                    : new System.Windows.Media.FontFamily(family);
                 // Coverage is read from the normal face only, so every style of a family shares
                 // one answer.
                 var tf = new System.Windows.Media.Typeface(ff, System.Windows.FontStyles.Normal, System.Windows.FontWeights.Normal, System.Windows.FontStretches.Normal);
@@ -85,8 +90,6 @@ namespace GalviVan {
                         list.Add(new FontCandidate { Family = name, Style = st, Key = name + "|" + (int)st });
                     }
                 }
-                _families = fams;
-                _cands = list;
                 // 用户导入及缓存目录中的字体文件同样参与匹配
                 try {
                     var dirs = new List<string>();
@@ -107,6 +110,7 @@ namespace GalviVan {
                                     // name.
                                     if (fams.ContainsKey(name)) continue;
                                     fams[name] = fam;
+                                    _fontFiles[name] = f;
                                     foreach (var st in styles) {
                                         bool ok = false; try { ok = fam.IsStyleAvailable(st); } catch { ok = false; }
                                         if (!ok) continue;
@@ -120,6 +124,10 @@ namespace GalviVan {
                         }
                     }
                 } catch {}
+                // Published only when complete, so the lock-free check never sees a list still
+                // being filled.
+                _families = fams;
+                _cands = list;
             }
         }
         // 过滤损坏/畸形字体条目(含控制字符或异常字符的名字)
@@ -135,7 +143,7 @@ namespace GalviVan {
             }
             return true;
         }
-        public static void Reset() { lock(_lock){ _cands=null; _families=null; _private.Clear(); _pathCache.Clear(); _cmapCache.Clear(); _cmapDone.Clear(); } }
+        public static void Reset() { lock(_lock){ _cands=null; _families=null; foreach (var p in _private) p.Dispose(); _private.Clear(); foreach (var gp in _pathCache.Values) if (gp != null) gp.Dispose(); _pathCache.Clear(); _fontFiles.Clear(); _cmapCache.Clear(); _cmapDone.Clear(); } }
         public static void WarmUp() {
             BuildCandidates();
             try {
