@@ -1345,6 +1345,10 @@ namespace GalviVan
                 Dispatcher.BeginInvoke(new Action(delegate
                 {
                     SetBusy(false, null);
+                    // The restore tab shows what the job now holds, so a rebuild uses this text.
+                    _resultBox.Text = _job.Text;
+                    RenderLines();
+                    RenderPreview();
                     string txt = _job.Text;
                     // With more than one line, the copy text is rebuilt as one line per TextLine
                     // joined by CRLF. This keeps line breaks when pasting into other programs.
@@ -1713,12 +1717,14 @@ namespace GalviVan
         // 重新匹配字体（「匹配字体」按钮）
         void OnMatchFonts()
         {
+            if (_busy) return;
             if (_job.Glyphs.Count == 0) { SetLog("请先识别", false); return; }
             SetBusy(true, "正在重新匹配字体…");
+            bool failed = false;
             Task t = Task.Run(delegate
             {
                 try { MatchThunk(); }
-                catch (Exception ex) { _job.Message = "匹配字体出错：" + ex.Message; WriteErrLog("MatchFonts", ex); }
+                catch (Exception ex) { failed = true; _job.Message = "匹配字体出错：" + ex.Message; WriteErrLog("MatchFonts", ex); }
             });
             t.ContinueWith(delegate(Task prev)
             {
@@ -1727,7 +1733,7 @@ namespace GalviVan
                     SetBusy(false, null);
                     RenderLines();
                     UpdateFontTip();
-                    SetLog("已重新匹配字体", true);
+                    SetLog(failed ? _job.Message : "已重新匹配字体", !failed);
                 }), DispatcherPriority.Background);
             });
         }
@@ -1740,6 +1746,7 @@ namespace GalviVan
         // 『统一字体』——把所有文字行拉齐到同一款字体
         void OnUnifyFont()
         {
+            if (_busy) return;
             string fam = _unifyBox == null || _unifyBox.Text == null ? "" : _unifyBox.Text.Trim();
             if (fam.Length == 0)
             {
