@@ -91,6 +91,7 @@ namespace GalviVan
                     return info;
                 }
 
+                info.Version = "";
                 ParseManifest(txt, info);
 
                 if (string.IsNullOrEmpty(info.Version))
@@ -262,9 +263,11 @@ namespace GalviVan
             p.CreateNoWindow = true;
             p.WindowStyle = ProcessWindowStyle.Hidden;
 
-            Process proc = Process.Start(p);
-            proc.WaitForExit(180000);
-            if (proc.ExitCode != 0) throw new Exception("解压失败（退出码 " + proc.ExitCode + "）");
+            using (Process proc = Process.Start(p))
+            {
+                if (!proc.WaitForExit(180000)) { try { proc.Kill(); } catch { } throw new Exception("解压超时"); }
+                if (proc.ExitCode != 0) throw new Exception("解压失败（退出码 " + proc.ExitCode + "）");
+            }
         }
 
         private static void WriteBatch(string bat, string src, string dst)
