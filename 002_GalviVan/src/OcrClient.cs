@@ -92,10 +92,14 @@ namespace GalviVan
                 Process p;
                 try { p = Process.Start(psi); }
                 catch (Exception ex) { res.Error = "没有找到 OCR 引擎 Tesseract，请先安装：" + ex.Message; return res; }
-                var err = p.StandardError.ReadToEndAsync();
-                string hocr = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                if (p.ExitCode != 0) { res.Error = "OCR 引擎 Tesseract 出错：" + err.Result.Trim(); return res; }
+                string hocr;
+                using (p)
+                {
+                    var err = p.StandardError.ReadToEndAsync();
+                    hocr = p.StandardOutput.ReadToEnd();
+                    p.WaitForExit();
+                    if (p.ExitCode != 0) { res.Error = "OCR 引擎 Tesseract 出错：" + err.Result.Trim(); return res; }
+                }
 
                 var text = new StringBuilder();
                 string sep = "";
