@@ -181,7 +181,7 @@ namespace GalviVan {
                 g.L = bl; g.R = br; g.Bottom = bb; g.Top = bt;
             }
             // -1 means there is no fill (Type 0) or the colour could not be read.
-            g.Rgb = Try<int>(() => { if ((int)shp.Fill.Type == 0) return -1; dynamic fm = shp.Fill; dynamic fc = fm.UniformColor; dynamic fl = fc.RGBValue; return (int)fl; }, -1);
+            g.Rgb = Try<int>(() => { if ((int)shp.Fill.Type == 0) return -1; return (int)shp.Fill.UniformColor.RGBValue; }, -1);
             return g;
         }
 

@@ -56,7 +56,7 @@ namespace GalviVan {
                     return m;
                 }
             } catch {}
-            _cmapDone[family] = (object)true;
+            _cmapDone[family] = true;
             return null;
         }
 

@@ -165,7 +165,7 @@ namespace GalviVan
             foreach (RawContour c in raw)
             {
                 // A contour with no Src keys on itself and so becomes a cell of its own.
-                object key = (object)c.Src ?? c;
+                object key = c.Src ?? c;
                 List<RawContour> l;
                 if (!map.TryGetValue(key, out l)) { l = new List<RawContour>(); map[key] = l; order.Add(key); }
                 l.Add(c);
@@ -375,7 +375,7 @@ namespace GalviVan
                     foreach (RawContour c in cells[i])
                     {
                         if (c.Pts == null || c.Pts.Length < 3) continue;
-                        object key = (object)c.Src ?? c;
+                        object key = c.Src ?? c;
                         GraphicsPath gp2;
                         if (!smap.TryGetValue(key, out gp2))
                         {
@@ -483,7 +483,7 @@ namespace GalviVan
                 foreach (RawContour r in raw)
                 {
                     if (r.Pts == null || r.Pts.Length < 3) continue;
-                    object key = (object)r.Src ?? r;
+                    object key = r.Src ?? r;
                     GraphicsPath gp;
                     if (!smap.TryGetValue(key, out gp)) { gp = new GraphicsPath(); gp.FillMode = FillMode.Alternate; smap[key] = gp; }
                     var pts = new PointF[r.Pts.Length];

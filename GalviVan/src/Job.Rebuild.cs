@@ -21,9 +21,9 @@ namespace GalviVan
             string t = (text == null ? "" : text.Replace("\r", "").Replace("\n", ""));
             if (t.Length == 0) { message = "识别结果为空，请手动填写文字"; return 0; }
             dynamic doc = Cdr.Doc; if (doc == null) { message = "没有打开的文档"; return 0; }
-            dynamic layer0 = null; try { layer0 = doc.ActiveLayer; } catch { }
-            if (layer0 == null) { message = "取不到当前图层"; return 0; }
-            List<object> ok = new List<object>();
+            dynamic layer = null; try { layer = doc.ActiveLayer; } catch { }
+            if (layer == null) { message = "取不到当前图层"; return 0; }
+            List<object> created = new List<object>();
             // When the text length differs from the glyph count, every glyph is processed and
             // GlyphChar picks its character, so characters and glyphs never have to line up one to
             // one.
@@ -44,7 +44,7 @@ namespace GalviVan
                 string fb = string.IsNullOrEmpty(g.FontName) ? major : g.FontName;
                 bool bb = string.IsNullOrEmpty(g.FontName) ? bold0 : g.Bold;
                 bool ii = string.IsNullOrEmpty(g.FontName) ? ital0 : g.Italic;
-                Ink inp = InkMetrics(layer0, ch, fb, bb, ii);
+                Ink inp = InkMetrics(layer, ch, fb, bb, ii);
                 if (inp != null && inp.InH > 0.1 && g.Height > 0)
                 {
                     // Ink is measured at size 100, so the scale is the font size that matches the
@@ -71,7 +71,7 @@ namespace GalviVan
                 try
                 {
                     // 先建在基准线左边点 (g.L, g.Bottom)，设好字体和字号后再校正位置。
-                    dynamic shape = layer0.CreateArtisticText(g.L, g.Bottom, ch);
+                    dynamic shape = layer.CreateArtisticText(g.L, g.Bottom, ch);
                     dynamic sty = shape.Text.Story;
                     string fname = string.IsNullOrEmpty(g.FontName) ? major : g.FontName;
                     bool bold = string.IsNullOrEmpty(g.FontName) ? bold0 : g.Bold;
@@ -85,7 +85,7 @@ namespace GalviVan
                     double sz = def;  // 用整页一致的比例，避免单个识别不准导致字忽大忽小
                     // 墨水尺寸按 100 号字量出，要乘 sz/100 换算到当前字号。
                     try { sty.Size = (float)sz; } catch { }
-                    Ink m = InkMetrics(layer0, ch, fname, bold, ital);
+                    Ink m = InkMetrics(layer, ch, fname, bold, ital);
                     double k2 = sz / 100.0;
                     double dx0 = 0, dy0 = 0;
                     if (m != null && m.InH > 0.1)
@@ -127,7 +127,7 @@ namespace GalviVan
                         nowL = g.L - dx0;
                         nowB = g.Bottom - dy0;
                     }
-                    try { shape.LeftX = (double)nowL; shape.BottomY = (double)nowB; } catch { }
+                    try { shape.LeftX = nowL; shape.BottomY = nowB; } catch { }
                     // 按原字形的颜色填充。
                     if (g.Rgb >= 0)
                     {
@@ -144,16 +144,16 @@ namespace GalviVan
                     {
                         // Rotation happens after positioning, so the rotated placement above uses
                         // the width and height of the shape before it is turned.
-                        try { shape.Rotate((double)g.Rot); } catch { }
+                        try { shape.Rotate(g.Rot); } catch { }
                     }
                     // 把实际使用的字体名写回记录
                     g.UsedFontName = Cdr.Try<string>(() => Convert.ToString(sty.Font), g.UsedFontName);
-                    ok.Add(shape);
+                    created.Add(shape);
                 }
                 catch { failed++; }
             }
             // If no shape was created, the originals stay as they were.
-            if (ok.Count == 0)
+            if (created.Count == 0)
             {
                 message = "还原失败，没能创建文字";
                 return 0;
@@ -162,14 +162,14 @@ namespace GalviVan
             try
             {
                 doc.ClearSelection();
-                foreach (object s in ok)
+                foreach (object s in created)
                 {
                     dynamic sh = s;
                     try { sh.Selected = true; } catch { }
                 }
                 // Grouping only happens when there is more than one shape. A failed selection or
                 // group does not stop the originals from being removed.
-                if (ok.Count > 1) doc.SelectionRange.Group();
+                if (created.Count > 1) doc.SelectionRange.Group();
             }
             catch { }
             if (!keepOriginals) foreach (object r in Roots)
@@ -181,9 +181,9 @@ namespace GalviVan
                 }
                 catch { }
             }
-            message = (failed > 0 ? "已还原 " + ok.Count + " 个字，" + failed + " 个失败" : "已还原 " + ok.Count + " 个字");
+            message = (failed > 0 ? "已还原 " + created.Count + " 个字，" + failed + " 个失败" : "已还原 " + created.Count + " 个字");
             if (merge) message += "（识别文字与字形数不一致，已按每个字形各自的识别结果还原）";
-            return ok.Count;
+            return created.Count;
         }
     }
 }

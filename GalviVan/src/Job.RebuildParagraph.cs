@@ -223,10 +223,9 @@ namespace GalviVan
             try
             {
                 doc.ClearSelection();
-                dynamic shp = res;
                 try
                 {
-                    shp.Selected = true;
+                    res.Selected = true;
                 }
                 catch
                 {
@@ -243,14 +242,13 @@ namespace GalviVan
                 {
                     try
                     {
-                        dynamic r = item;
                         if (HideOriginals)
                         {
-                            r.Visible = false;
+                            item.Visible = false;
                         }
                         else
                         {
-                            r.Delete();
+                            item.Delete();
                         }
                     }
                     catch

@@ -26,7 +26,6 @@ namespace GalviVan
             try { layer = doc.ActiveLayer; } catch { }
             if (layer == null) return "取不到当前图层";
             List<object> created = new List<object>();
-            string result = "";
             // The selection collection is 1-based, so the index runs from 1 to Count inclusive.
             for (int idx = 1; idx <= selCount; idx++)
             {
@@ -88,8 +87,7 @@ namespace GalviVan
                 if (created.Count > 1) doc.SelectionRange.Group();
             }
             catch { }
-            result = "已拆成 " + count + " 个单字对象";
-            return result;
+            return "已拆成 " + count + " 个单字对象";
         }
     }
 }

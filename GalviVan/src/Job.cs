@@ -91,7 +91,7 @@ namespace GalviVan
                 dynamic s = null;
                 try { s = sel.Item(i); } catch { continue; }
                 if (s == null) continue;
-                Roots.Add((object)s);
+                Roots.Add(s);
                 var rl = new List<RawContour>();
                 // Point the shared list at this object's own list first, so CollectContours fills
                 // one list per root and _rootRaw stays parallel to Roots.

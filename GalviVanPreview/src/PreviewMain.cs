@@ -75,9 +75,9 @@ namespace GalviVan {
                     log.AppendLine("strip=" + job.Strip.Width + "x" + job.Strip.Height + " -> " + png);
                 }
                 foreach (Glyph g in job.Glyphs)
-                    log.AppendLine("  glyph[" + g.Index + "] ch=" + g.Char + " font=" + g.UsedFontName + " score=" + Math.Round((double)(g.Score * 100)) + "%");
+                    log.AppendLine("  glyph[" + g.Index + "] ch=" + g.Char + " font=" + g.UsedFontName + " score=" + Math.Round(g.Score * 100) + "%");
 
-                string msg = ""; int rb = job.Rebuild(job.Text, false, out msg);
+                string msg; int rb = job.Rebuild(job.Text, false, out msg);
                 log.AppendLine("rebuild=" + rb + " msg=" + msg);
                 int after = (int)doc.SelectionRange.Count;
                 log.AppendLine("after rebuild selection=" + after);
