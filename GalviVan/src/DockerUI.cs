@@ -306,7 +306,7 @@ namespace GalviVan
             version.BorderBrush = Line; version.BorderThickness = new Thickness(1);
             version.CornerRadius = new CornerRadius(9); version.Padding = new Thickness(8, 2, 8, 2);
             version.VerticalAlignment = VerticalAlignment.Center; version.Margin = new Thickness(0, 0, 8, 0);
-            version.Child = Label("v1.3.1", 10, Muted, FontWeights.Normal);
+            version.Child = Label("v" + Updater.Version, 10, Muted, FontWeights.Normal);
             System.Windows.Controls.Grid.SetColumn(version, 2);
             brand.Children.Add(version);
 
@@ -409,7 +409,7 @@ namespace GalviVan
             root.Children.Add(_logText);
 
             // --- 底部版本号 ---
-            TextBlock foot = Label("v1.3.1 · CorelDRAW 版 · 支持 CorelDRAW 2019 及以后", 10, Muted, FontWeights.Normal);
+            TextBlock foot = Label("v" + Updater.Version + " · CorelDRAW 版 · 支持 CorelDRAW 2019 及以后", 10, Muted, FontWeights.Normal);
             foot.Margin = new Thickness(0, 14, 0, 0);
             root.Children.Add(foot);
 

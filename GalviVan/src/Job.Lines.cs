@@ -37,13 +37,13 @@ namespace GalviVan {
                     current.Glyphs.Add(glyph);
                 }
             } else {
-                TextLine current2 = null;
+                TextLine current = null;
                 // curHeight starts at 1 so the overlap threshold is never zero.
                 double curTop = 0, curBottom = 0, curHeight = 1;
                 foreach (Glyph glyph in sorted) {
                     double glyphH = Math.Max(1, glyph.Height);
                     bool sameLine = false;
-                    if (current2 != null) {
+                    if (current != null) {
                         // This is the vertical overlap of the glyph with the line band so far.
                         // With a band of 100..80 and a glyph of 95..75, the overlap is 15, which
                         // beats 0.45 * 20 = 9, so the glyph joins the line.
@@ -51,21 +51,21 @@ namespace GalviVan {
                         sameLine = over > Math.Min(curHeight, glyphH) * 0.45;
                     }
                     if (!sameLine) {
-                        current2 = new TextLine();
-                        current2.L = glyph.L;
-                        current2.R = glyph.R;
-                        current2.Top = glyph.Top;
-                        current2.Bottom = glyph.Bottom;
+                        current = new TextLine();
+                        current.L = glyph.L;
+                        current.R = glyph.R;
+                        current.Top = glyph.Top;
+                        current.Bottom = glyph.Bottom;
                         curTop = glyph.Top;
                         curBottom = glyph.Bottom;
                         curHeight = glyphH;
-                        linesTmp.Add(current2);
+                        linesTmp.Add(current);
                     }
-                    current2.Glyphs.Add(glyph);
-                    current2.L = Math.Min(current2.L, glyph.L);
-                    current2.R = Math.Max(current2.R, glyph.R);
-                    current2.Top = Math.Max(current2.Top, glyph.Top);
-                    current2.Bottom = Math.Min(current2.Bottom, glyph.Bottom);
+                    current.Glyphs.Add(glyph);
+                    current.L = Math.Min(current.L, glyph.L);
+                    current.R = Math.Max(current.R, glyph.R);
+                    current.Top = Math.Max(current.Top, glyph.Top);
+                    current.Bottom = Math.Min(current.Bottom, glyph.Bottom);
                     curTop = Math.Max(curTop, glyph.Top);
                     curBottom = Math.Min(curBottom, glyph.Bottom);
                     // The band only grows, so a line can absorb glyphs that drift steadily up or
